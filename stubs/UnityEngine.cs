@@ -16,7 +16,7 @@ namespace UnityEngine
 
     public class Object
     {
-        public string name { get; set; } = string.Empty;
+        public virtual string name { get; set; } = string.Empty;
         internal bool destroyed;
         internal bool keepOnLoad;
 
@@ -227,7 +227,13 @@ namespace UnityEngine
         public GameObject gameObject
         {
             get => _gameObject;
-            internal set { _gameObject = value; name = value.name; }
+            internal set => _gameObject = value;
+        }
+
+        public override string name
+        {
+            get => gameObject.name;
+            set => gameObject.name = value;
         }
 
         public Transform transform => gameObject.transform;
