@@ -1242,7 +1242,8 @@ namespace Alranix.WalkieTalkies
 
             /// <summary>
             /// Adds or removes a talking avatar view ID in the shared set on each client. When
-            /// adding, on a copy this client does not own and with _enemiesHear set, it finds the
+            /// adding, on a copy this client does not own and with the shared EnemiesHear set (the
+            /// master's value; a remote copy's own field is never synced), it finds the
             /// locally owned bootstrapped controller and calls SetInvestigate at a point 0.2 units
             /// above that local player. The listener's position, not the speaker's, is the one
             /// passed.
@@ -1253,7 +1254,7 @@ namespace Alranix.WalkieTalkies
                 if (isTalking)
                 {
                     PlayersTalking.Add(viewId);
-                    if (!photonView.IsMine && _enemiesHear)
+                    if (!photonView.IsMine && EnemiesHear)
                     {
                         foreach (WalkieController controller in FindObjectsByType<WalkieController>(FindObjectsSortMode.None))
                         {
