@@ -68,6 +68,8 @@ public sealed class Room : IDisposable
         _clients.Add(handle);
         foreach (Handle client in _clients) handle.Call("AddPlayer", client.Actor);
         handle.Call("LoadLevel", _level, _isLevel);
+        // A joiner's scene is up and started before the buffered calls reach it.
+        if (actor > 1) handle.Call("Tick");
         foreach (var call in _buffered) handle.Call("Receive", call.sender, call.viewId, call.method, call.args);
     }
 
@@ -172,7 +174,7 @@ public sealed class Room : IDisposable
         if (!inside.IsStatic)
         {
             target = Activator.CreateInstance(inside.DeclaringType, true);
-            foreach (FieldInfo field in body.Target.GetType().GetFields()) inside.DeclaringType.GetField(field.Name).SetValue(target, field.GetValue(body.Target));
+            foreach (FieldInfo field in body.Target.GetType().GetFields(BindingFlags.Instance | BindingFlags.Public)) inside.DeclaringType.GetField(field.Name).SetValue(target, field.GetValue(body.Target));
         }
 
         try
