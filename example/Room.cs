@@ -164,19 +164,13 @@ public sealed class Room : IDisposable
         return Flush() + "plug-ins unloaded; Harmony patches left: " + (left.Count == 0 ? "none" : string.Join(", ", left.Select(m => m.DeclaringType?.Name + "." + m.Name))) + "\n";
     }
 
-    /// <summary>Runs code inside a player's client, where it sees that client's objects and statics.</summary>
+    /// <summary>Runs code inside a player's client, where it sees that client's objects and statics; the code captures no locals.</summary>
     public void Run(int player, Action body)
     {
         MethodInfo method = body.Method;
         Assembly copy = Player(player.ToString()).Context.LoadFromAssemblyName(method.Module.Assembly.GetName());
         MethodBase inside = copy.ManifestModule.ResolveMethod(method.MetadataToken);
-        object target = null;
-        if (!inside.IsStatic)
-        {
-            target = Activator.CreateInstance(inside.DeclaringType, true);
-            foreach (FieldInfo field in body.Target.GetType().GetFields(BindingFlags.Instance | BindingFlags.Public)) inside.DeclaringType.GetField(field.Name).SetValue(target, field.GetValue(body.Target));
-        }
-
+        object target = inside.IsStatic ? null : Activator.CreateInstance(inside.DeclaringType, true);
         try
         {
             inside.Invoke(target, null);

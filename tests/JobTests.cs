@@ -15,6 +15,13 @@ using Object = UnityEngine.Object;
 
 public class JobTests
 {
+    private static void Talk()
+    {
+        Host.Frames(2);
+        Input.SetKey(KeyCode.V, true);
+        Host.Frames(2);
+    }
+
     private static GameObject Voice(int actor) => GameObject.Find("Voice " + actor);
 
     private static GameObject LocalProp() => Object.FindObjectsByType<Renderer>(FindObjectsInactive.Include, FindObjectsSortMode.None)
@@ -46,9 +53,7 @@ public class JobTests
         using Room room = Host.Solo();
         room.Run(1, () =>
         {
-            Host.Frames(2);
-            Input.SetKey(KeyCode.V, true);
-            Host.Frames(2);
+            Talk();
             Assert.Single(DalroVoPlugin.WalkieController.PlayersTalking);
         });
         Assert.Contains("Harmony patches left: none", room.Quit());
@@ -178,9 +183,7 @@ public class JobTests
         using Room room = Host.Solo();
         room.Run(1, () =>
         {
-            Host.Frames(2);
-            Input.SetKey(KeyCode.V, true);
-            Host.Frames(2);
+            Talk();
             Client.Current.Spectate(true);
             Host.Frames(1);
             Assert.Empty(DalroVoPlugin.WalkieController.PlayersTalking);
