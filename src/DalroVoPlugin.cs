@@ -1282,8 +1282,8 @@ namespace Alranix.WalkieTalkies
             }
 
             /// <summary>
-            /// Applies the master client's battery and enemy settings to the statics and to this
-            /// controller; other senders are ignored. Capacity is clamped to 5 to 200, and the
+            /// Applies the master client's battery and enemy settings to the statics, to this
+            /// controller and to the controller this client owns; other senders are ignored. Capacity is clamped to 5 to 200, and the
             /// current charge is cut to a lowered capacity, so 60 charge with a new capacity of 40
             /// becomes 40. A raised capacity adds no charge.
             /// </summary>
@@ -1311,6 +1311,15 @@ namespace Alranix.WalkieTalkies
                 if (_batteryUi)
                 {
                     _batteryUi.Set(_battery, _maxBattery);
+                }
+
+                // A remote copy also hands the settings to the controller this client owns.
+                foreach (WalkieController controller in FindObjectsByType<WalkieController>(FindObjectsSortMode.None))
+                {
+                    if (!photonView.IsMine && controller.photonView.IsMine)
+                    {
+                        controller.RPC_SyncSettings(maxBattery, recharge, enemiesHear, info);
+                    }
                 }
             }
 
