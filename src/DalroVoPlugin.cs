@@ -1283,9 +1283,10 @@ namespace Alranix.WalkieTalkies
 
             /// <summary>
             /// Applies the master client's battery and enemy settings to the statics, to this
-            /// controller and to the controller this client owns; other senders are ignored. Capacity is clamped to 5 to 200, and the
-            /// current charge is cut to a lowered capacity, so 60 charge with a new capacity of 40
-            /// becomes 40. A raised capacity adds no charge.
+            /// controller and to the controller this client owns; other senders are ignored.
+            /// Capacity is clamped to 5 to 200, and the current charge is cut to a lowered
+            /// capacity, so 60 charge with a new capacity of 40 becomes 40. A raised capacity adds
+            /// no charge.
             /// </summary>
             [PunRPC]
             private void RPC_SyncSettings(int maxBattery, bool recharge, bool enemiesHear, PhotonMessageInfo info)
