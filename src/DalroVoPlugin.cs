@@ -11,7 +11,6 @@
 using BepInEx;
 using BepInEx.Configuration;
 using BepInEx.Logging;
-using Alranix.WalkieTalkies;
 using HarmonyLib;
 using Photon.Pun;
 using System;
@@ -153,8 +152,7 @@ namespace Alranix.WalkieTalkies
         {
             RefreshLocalColor();
 
-            var controllers = FindObjectsByType<WalkieController>(FindObjectsSortMode.None);
-            foreach (WalkieController controller in controllers)
+            foreach (WalkieController controller in FindObjectsByType<WalkieController>(FindObjectsSortMode.None))
             {
                 if (controller != null && controller.photonView != null && controller.photonView.IsMine)
                 {
@@ -1017,14 +1015,13 @@ namespace Alranix.WalkieTalkies
 
                 Transform grab = FindGrabberTarget(ownerAvatar.transform);
                 // Roll and scale come from this client's own config, not the owner's.
-                float roll = Mathf.Abs(CFG_RollDegrees.Value);
-                Quaternion rollQ = Quaternion.AngleAxis(-roll, Vector3.forward);
+                Quaternion roll = Quaternion.AngleAxis(-Mathf.Abs(CFG_RollDegrees.Value), Vector3.forward);
 
                 if (grab != null)
                 {
                     _talkieRemote = Instantiate(prefab, grab);
                     _talkieRemote.transform.localPosition = Vector3.zero;
-                    _talkieRemote.transform.localRotation = rollQ;
+                    _talkieRemote.transform.localRotation = roll;
                 }
                 else
                 {
