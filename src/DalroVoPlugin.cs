@@ -457,7 +457,7 @@ namespace Alranix.WalkieTalkies
             private float previousDistance;
             private float previousHighCutoff;
             private bool previousHighEnabled;
-            private AudioHighPassFilter high;
+            private AudioHighPassFilter highPass;
             /// <summary>
             /// True when the high-pass filter was added by this controller, so RestoreVoice removes
             /// it instead of just resetting it.
@@ -1178,17 +1178,17 @@ namespace Alranix.WalkieTalkies
                     }
                 }
 
-                high = GetComponent<AudioHighPassFilter>();
-                addedHigh = !high;
+                highPass = GetComponent<AudioHighPassFilter>();
+                addedHigh = !highPass;
                 if (addedHigh)
                 {
-                    high = gameObject.AddComponent<AudioHighPassFilter>();
+                    highPass = gameObject.AddComponent<AudioHighPassFilter>();
                 }
 
-                previousHighCutoff = high.cutoffFrequency;
-                previousHighEnabled = high.enabled;
-                high.enabled = true;
-                high.cutoffFrequency = 1000f;
+                previousHighCutoff = highPass.cutoffFrequency;
+                previousHighEnabled = highPass.enabled;
+                highPass.enabled = true;
+                highPass.cutoffFrequency = 1000f;
 
                 radioFilterActive = true;
             }
@@ -1224,15 +1224,15 @@ namespace Alranix.WalkieTalkies
                     }
                 }
 
-                if (high)
+                if (highPass)
                 {
-                    high.cutoffFrequency = previousHighCutoff;
+                    highPass.cutoffFrequency = previousHighCutoff;
                     // A filter that existed beforehand returns to its earlier state. A filter
                     // added when the radio started is disabled and destroyed.
-                    high.enabled = !addedHigh && previousHighEnabled;
+                    highPass.enabled = !addedHigh && previousHighEnabled;
                     if (addedHigh)
                     {
-                        Destroy(high);
+                        Destroy(highPass);
                     }
                 }
             }
