@@ -1,5 +1,5 @@
-// One test a job of shared/DESIGN.md, through the plug-in as the example host loads it, then the
-// rules the jobs rest on. Code in room.Run runs inside that player's client.
+// One test for each thing the plug-in does, through the plug-in as the example host loads it, then
+// the rules those rest on. Code in room.Run runs inside that player's client.
 using System;
 using System.IO;
 using System.Linq;
@@ -13,7 +13,7 @@ using UnityEngine.UI;
 using Xunit;
 using Object = UnityEngine.Object;
 
-public class JobTests
+public class PluginTests
 {
     private static void Talk()
     {
@@ -33,7 +33,7 @@ public class JobTests
         .Select(h => h.GetComponent<TextMeshProUGUI>().text + " " + h.transform.Find("EnergyMax").GetComponent<TextMeshProUGUI>().text).Single();
 
     [Fact]
-    public void Job1_LoadBindsConfigAndPatches()
+    public void LoadBindsConfigAndPatches()
     {
         using Room room = Host.Solo("[Battery (host only)];MaxBattery = 300");
         room.Run(1, () =>
@@ -48,7 +48,7 @@ public class JobTests
     }
 
     [Fact]
-    public void Job2_UnloadRemovesPatchesAndTalkingSet()
+    public void UnloadRemovesPatchesAndTalkingSet()
     {
         using Room room = Host.Solo();
         room.Run(1, () =>
@@ -65,7 +65,7 @@ public class JobTests
     }
 
     [Fact]
-    public void Job3_EveryVoiceChatGetsOneController()
+    public void EveryVoiceChatGetsOneController()
     {
         using Room room = Host.Pair();
         room.Run(1, () =>
@@ -78,7 +78,7 @@ public class JobTests
     }
 
     [Fact]
-    public void Job4_BootstrapBuildsHudAndHiddenPropAndRetriesWithoutAvatar()
+    public void BootstrapBuildsHudAndHiddenPropAndRetriesWithoutAvatar()
     {
         using Room room = Host.Solo();
         room.Run(1, () =>
@@ -100,7 +100,7 @@ public class JobTests
     }
 
     [Fact]
-    public void Job4_CameraFallbackAndNoEnergyHud()
+    public void CameraFallbackAndNoEnergyHud()
     {
         using Room room = Host.Solo();
         room.Run(1, () =>
@@ -115,7 +115,7 @@ public class JobTests
     }
 
     [Fact]
-    public void Job5_TalkWidensVoiceAndReleaseRestoresAfterDelay()
+    public void TalkWidensVoiceAndReleaseRestoresAfterDelay()
     {
         using Room room = Host.Solo();
         string talking = room.Command("hold 1 V 1");
@@ -134,7 +134,7 @@ public class JobTests
     }
 
     [Fact]
-    public void Job5_KeyNamesInAnyCaseNumbersAndFallback()
+    public void KeyNamesInAnyCaseNumbersAndFallback()
     {
         foreach (var (configured, key) in new[] { ("mouse4", "Mouse4"), ("102", "F"), ("Nonsense", "V") })
         {
@@ -144,7 +144,7 @@ public class JobTests
     }
 
     [Fact]
-    public void Job6_TalkingArmHoldsWalkiePoseOthersMoveNormally()
+    public void TalkingArmHoldsWalkiePoseOthersMoveNormally()
     {
         using Room room = Host.Pair();
         room.Run(1, () =>
@@ -158,7 +158,7 @@ public class JobTests
     }
 
     [Fact]
-    public void Job7_BatteryDrainsRechargesAndBlocksWhenEmpty()
+    public void BatteryDrainsRechargesAndBlocksWhenEmpty()
     {
         using Room room = Host.Solo("[Battery (host only)];MaxBattery = 5");
         room.Run(1, () =>
@@ -178,7 +178,7 @@ public class JobTests
     }
 
     [Fact]
-    public void Job8_SpectateAndLeavingStopAtOnceAndSceneLoads()
+    public void SpectateAndLeavingStopAtOnceAndSceneLoads()
     {
         using Room room = Host.Solo();
         room.Run(1, () =>
@@ -204,7 +204,7 @@ public class JobTests
     }
 
     [Fact]
-    public void Job9_MasterSettingsReachEveryClientClampedAndCut()
+    public void MasterSettingsReachEveryClientClampedAndCut()
     {
         using Room room = Host.Pair("", "[Battery (host only)];MaxBattery = 60");
         Assert.Contains("40 <b>/</b>40", Host.Client(room.Command("wait 0.02"), 2));
@@ -222,7 +222,7 @@ public class JobTests
     }
 
     [Fact]
-    public void Job10_ColourFormsTintPropAndHud()
+    public void ColourFormsTintPropAndHud()
     {
         using Room room = Host.Solo();
         foreach (var (value, hex) in new[] { ("rED", "FF2929"), ("ff8800", "FF8800"), ("#00FF0080", "00FF00"), ("255, 128, 0", "FF8000"), ("0.5 0.5 0.5 1", "808080") })
@@ -245,7 +245,7 @@ public class JobTests
     }
 
     [Fact]
-    public void Job10_LateJoinerGetsOnlyLatestColour()
+    public void LateJoinerGetsOnlyLatestColour()
     {
         using var room = new Room(AppContext.BaseDirectory, Host.Folder(), Host.Folder());
         room.Command("set 1 WalkieColor Red");
@@ -261,7 +261,7 @@ public class JobTests
     }
 
     [Fact]
-    public void Job11_EnemiesHearOtherPlayersRadio()
+    public void EnemiesHearOtherPlayersRadio()
     {
         using Room room = Host.Pair();
         Assert.Contains("enemy pings: (2, 0.2, 0) r5", Host.Client(room.Command("hold 2 V 0.5"), 1));
@@ -271,7 +271,7 @@ public class JobTests
     }
 
     [Fact]
-    public void Job12_SoundsFollowTalkingWithGameVolume()
+    public void SoundsFollowTalkingWithGameVolume()
     {
         using Room room = Host.Solo();
         Assert.Contains("sounds OnSound off 0.075, OffSound on 0.075, IdleOnSound off 0.15", room.Command("wait 0.1"));
@@ -288,7 +288,7 @@ public class JobTests
     }
 
     [Fact]
-    public void Job13_BundleNamesTriedInOrderAndMissingBundleSkipsProp()
+    public void BundleNamesTriedInOrderAndMissingBundleSkipsProp()
     {
         string dir = Directory.CreateTempSubdirectory("dalrovo-plugin").FullName;
         File.Copy(Path.Combine(AppContext.BaseDirectory, "DalroVo.dll"), Path.Combine(dir, "DalroVo.dll"));
@@ -307,7 +307,7 @@ public class JobTests
     }
 
     [Fact]
-    public void Job14_PlacementScaleAndRoll()
+    public void PlacementScaleAndRoll()
     {
         using Room room = Host.Solo("[Visual];WorldScale = 0.05;RollDegrees = 30");
         room.Run(1, () =>
@@ -321,7 +321,7 @@ public class JobTests
     }
 
     [Fact]
-    public void Job15_RemotePropReplacedShownAndColoured()
+    public void RemotePropReplacedShownAndColoured()
     {
         using Room room = Host.Pair("", "[Appearance];WalkieColor = Cyan");
         string shown = Host.Client(room.Command("hold 2 V 1"), 1);
