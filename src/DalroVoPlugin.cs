@@ -1240,10 +1240,9 @@ namespace Alranix.WalkieTalkies
             /// <summary>
             /// Adds or removes a talking avatar view ID in the shared set on each client. When
             /// adding, on a copy this client does not own and with the shared EnemiesHear set (the
-            /// master's value; a remote copy's own field is never synced), it finds the
-            /// locally owned bootstrapped controller and calls SetInvestigate at a point 0.2 units
-            /// above that local player. The listener's position, not the speaker's, is the one
-            /// passed.
+            /// master's value on every client), it finds the locally owned bootstrapped controller
+            /// and calls SetInvestigate at a point 0.2 units above that local player. The listener's
+            /// position, not the speaker's, is the one passed.
             /// </summary>
             [PunRPC]
             private void RPC_SetTalkingFlag(int viewId, bool isTalking)
